@@ -189,7 +189,10 @@ namespace UI.Body.Powershell
             
             private void Event_InvocationStateChanged(object sender, PSInvocationStateChangedEventArgs e)
             {
-                
+                // A failed script never reaches its own prompt line, so the reason and the prompt are written here.
+                if (e.InvocationStateInfo.State != PSInvocationState.Failed) return;
+                buffer += String.Format("{0}\r\n", e.InvocationStateInfo.Reason.Message);
+                buffer += String.Format("PS {0}>\r\n", instance.Runspace.SessionStateProxy.Path.CurrentLocation);
             }
             private void Event_Debug_DataAdded(object sender, DataAddedEventArgs e)
             {
@@ -207,10 +210,10 @@ namespace UI.Body.Powershell
                             buff.ToString());
                         break;
                     case "System.IO.DirectoryInfo":
-                        // A DirectoryInfo entry writes only the column header, not a row for the
-                        // directory itself.
                         buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", "Mode", "LastWriteTime", "Length", "Name");
                         buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", "----", "-------------", "------", "----");
+                        System.IO.DirectoryInfo dir = (buff.BaseObject) as System.IO.DirectoryInfo;
+                        buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", dir.Attributes, dir.LastWriteTime, "", dir.Name);
                         break;
                     case "System.IO.FileInfo":
                         System.IO.FileInfo line = (buff.BaseObject) as System.IO.FileInfo;
@@ -231,7 +234,7 @@ namespace UI.Body.Powershell
             private void Event_Error_DataAdded(object sender, DataAddedEventArgs e)
             {
                 ErrorRecord record = (sender as PSDataCollection<ErrorRecord>)[e.Index];
-                buffer += String.Format("{0}: {1} \r\n", record.InvocationInfo.MyCommand.ToString(), record.ToString());
+                buffer += String.Format("{0}: {1} \r\n", record.InvocationInfo.MyCommand, record.ToString());
                 buffer+= String.Format("At line:{0} char:{1}\r\n", record.InvocationInfo.ScriptLineNumber.ToString(), record.InvocationInfo.OffsetInLine.ToString());
                 buffer+= String.Format("+ {0}\r\n",record.InvocationInfo.Line.ToString());
                 // The tildes underline from the error's offset to the end of the source line. For

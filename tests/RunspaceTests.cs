@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Management.Automation;
 using System.Threading;
 using UI.Body.Powershell;
@@ -30,6 +31,55 @@ namespace UI.Tests
             WaitForPrompt(ps);
             Assert.Contains(String.Format("> {0}\r\none\r\ntwo three\r\nPS ", script), ps.buffer);
             Assert.Equal(new[] { "", script }, ps.History);
+        }
+
+        [Fact]
+        public void Errors_are_written_and_followed_by_a_prompt()
+        {
+            Main.ps_runspace ps = new Main.ps_runspace();
+            WaitForPrompt(ps);
+            ps.Start("nosuchcmd");
+            WaitForPrompt(ps);
+            Assert.Contains("At line:1 char:1", ps.buffer);
+            Assert.Contains("CommandNotFoundException", ps.buffer);
+            ps.Start("throw 'bad'");
+            WaitForPrompt(ps);
+            Assert.Contains("bad\r\nPS ", ps.buffer);
+            ps.Start("'x'");
+            WaitForPrompt(ps);
+            Assert.Contains("> 'x'\r\nx\r\n", ps.buffer);
+        }
+
+        [Fact]
+        public void Listing_shows_sub_folders_and_files()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "file.txt"), "12345");
+            try
+            {
+                Main.ps_runspace ps = new Main.ps_runspace();
+                WaitForPrompt(ps);
+                ps.Start(String.Format("Get-ChildItem '{0}'", folder));
+                WaitForPrompt(ps);
+                Assert.Contains(String.Format("{0,20}  sub\r\n", ""), ps.buffer);
+                Assert.Contains(String.Format("{0,20}  file.txt\r\n", 5), ps.buffer);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void Start_while_a_script_runs_is_ignored()
+        {
+            Main.ps_runspace ps = new Main.ps_runspace();
+            WaitForPrompt(ps);
+            ps.Start("start-sleep 2");
+            ps.Start("'late'");
+            WaitForPrompt(ps);
+            Assert.DoesNotContain("'late'", ps.History);
         }
     }
 }
