@@ -40,10 +40,9 @@ namespace UI.Body.Powershell
 
         private void Event_PSSate_Stop_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            foreach (string line in psi_.History) {
-                // IndexOf returns the first match, so a command entered twice is listed with its
-                // earlier index both times. The start-up empty entry shows as "   0: ".
-                psi_.buffer += String.Format("{0,4}: {1}\r\n",psi_.History.IndexOf(line),line);
+            for (int index = 0; index < psi_.History.Count; index++) {
+                // Each entry is numbered by its own position. The start-up empty entry shows as "   0: ".
+                psi_.buffer += String.Format("{0,4}: {1}\r\n",index,psi_.History[index]);
             }
         }
 
@@ -59,9 +58,9 @@ namespace UI.Body.Powershell
         private void ScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             ScrollViewer scroll_sender = sender as ScrollViewer;
-            // Every scroll change, including the user's own scrolling, snaps the view back to the
-            // end, so the newest output stays visible.
-            scroll_sender.ScrollToEnd();
+            // Only new output, which changes the content's height, snaps the view back to the end,
+            // so the newest output stays visible and the user can still scroll back.
+            if (e.ExtentHeightChange != 0) scroll_sender.ScrollToEnd();
         }
         private void Event_input_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -70,13 +69,14 @@ namespace UI.Body.Powershell
                 
                     if ("Return" == e.Key.ToString())
                     {
-                        // Unlike the Run button, this does not check the state first. Start
-                        // ignores the call while a script runs, but the input box is still
-                        // cleared.
+                        // Like the Run button, this does nothing while a script runs, so the typed
+                        // text stays in the box; the key is still handled, so no new line is added.
+                        e.Handled = true;
+                        if (psi_.instance.InvocationStateInfo.State == PSInvocationState.Running)
+                            return;
                         psi_.Start(input.Text);
                         psi_.History_POS = -1;
                         this.input.Text = "";
-                        e.Handled = true;
                     }
             }
             else if (Keyboard.IsKeyDown(Key.Up))

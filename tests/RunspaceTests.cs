@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Management.Automation;
+using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Windows;
+using System.Windows.Input;
 using UI.Body.Powershell;
 using Xunit;
 
@@ -80,6 +83,36 @@ namespace UI.Tests
             ps.Start("'late'");
             WaitForPrompt(ps);
             Assert.DoesNotContain("'late'", ps.History);
+        }
+
+        [Fact]
+        public void History_numbers_each_entry_by_its_position()
+        {
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    Main main = new Main();
+                    main.RaiseEvent(new RoutedEventArgs(FrameworkElement.LoadedEvent));
+                    WaitForPrompt(main.psi_);
+                    main.psi_.Start("'a'");
+                    WaitForPrompt(main.psi_);
+                    main.psi_.Start("'a'");
+                    WaitForPrompt(main.psi_);
+                    UIElement stop = (UIElement)main.FindName("PSState_Stop");
+                    stop.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonDownEvent });
+                    Assert.EndsWith("   0: \r\n   1: 'a'\r\n   2: 'a'\r\n", main.psi_.buffer);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
     }
 }
