@@ -41,7 +41,8 @@ namespace UI.Body.Powershell
         private void Event_PSSate_Stop_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             for (int index = 0; index < psi_.History.Count; index++) {
-                // Each entry is numbered by its own position. The start-up empty entry shows as "   0: ".
+                // Each entry is numbered by its own position. The start-up empty entry shows as
+                // "   0: ".
                 psi_.buffer += String.Format("{0,4}: {1}\r\n",index,psi_.History[index]);
             }
         }
@@ -189,7 +190,8 @@ namespace UI.Body.Powershell
             
             private void Event_InvocationStateChanged(object sender, PSInvocationStateChangedEventArgs e)
             {
-                // A failed script never reaches its own prompt line, so the reason and the prompt are written here.
+                // A failed script never reaches its own prompt line, so the reason and the prompt
+                // are written here.
                 if (e.InvocationStateInfo.State != PSInvocationState.Failed) return;
                 buffer += String.Format("{0}\r\n", e.InvocationStateInfo.Reason.Message);
                 buffer += String.Format("PS {0}>\r\n", instance.Runspace.SessionStateProxy.Path.CurrentLocation);
