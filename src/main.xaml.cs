@@ -205,6 +205,8 @@ namespace UI.Body.Powershell
             private void Event_Object_DataAdded(object sender, DataAddedEventArgs e)
             {
                 PSObject buff = (sender as PSDataCollection<PSObject>)[e.Index];
+                // A $null output has nothing to print.
+                if (buff == null) return;
                 switch (buff.BaseObject.GetType().ToString())
                 {
                     case "System.String":
@@ -223,7 +225,7 @@ namespace UI.Body.Powershell
                         break;
                     default:
                         buffer += String.Format("{0}\r\n",
-                            buff.BaseObject.GetType().ToString());
+                            buff.ToString());
                         break;
                 }
             }

@@ -34,6 +34,9 @@ namespace UI.Tests
             WaitForPrompt(ps);
             Assert.Contains(String.Format("> {0}\r\none\r\ntwo three\r\nPS ", script), ps.buffer);
             Assert.Equal(new[] { "", script }, ps.History);
+            ps.Start("1+1; $null; 'after'");
+            WaitForPrompt(ps);
+            Assert.Contains("\r\n2\r\nafter\r\nPS ", ps.buffer);
         }
 
         [Fact]
