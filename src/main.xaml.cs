@@ -140,7 +140,7 @@ namespace UI.Body.Powershell
                 instance.Streams.Debug.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Debug_DataAdded);
                 instance.Streams.Error.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Error_DataAdded);
                 instance.Streams.Information.DataAdded += new EventHandler<DataAddedEventArgs>(Event_Information_DataAdded);
-                instance.Streams.Verbose.DataAdded +=new EventHandler<DataAddedEventArgs>(Error_Verbose_DataAdded);
+                instance.Streams.Verbose.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Verbose_DataAdded);
                 psObjectHandler = new PSDataCollection<PSObject>();
                 psObjectHandler.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Object_DataAdded);
                 // This runs an empty script so the first prompt appears before the user types
@@ -229,7 +229,7 @@ namespace UI.Body.Powershell
                         break;
                 }
             }
-            private void Error_Verbose_DataAdded(object sender, DataAddedEventArgs e)
+            private void Event_Verbose_DataAdded(object sender, DataAddedEventArgs e)
             {
                 buffer += "Verbose: \r\n";
                 buffer += String.Format("{0}\r\n", 
