@@ -91,7 +91,7 @@ namespace UI.Body.Powershell
                     // While History holds only the start-up entry, the position becomes 1, which
                     // lies past the end. The text is then left unchanged.
                     if (psi_.History_POS > psi_.History.Count - 1) return;
-                    input.Text = psi_.History[psi_.History_POS].ToString();
+                    input.Text = psi_.History[psi_.History_POS];
                 }
                 else if(Keyboard.IsKeyDown(Key.Down))
                 {
@@ -102,7 +102,7 @@ namespace UI.Body.Powershell
                     // The position is clamped to the last entry, so repeated Down presses keep
                     // showing the newest command.
                     if (psi_.History_POS > psi_.History.Count - 1) psi_.History_POS = psi_.History.Count - 1;
-                    input.Text = this.input.Text = psi_.History[psi_.History_POS].ToString();
+                    input.Text = psi_.History[psi_.History_POS];
                 }
             
         }
@@ -167,7 +167,7 @@ namespace UI.Body.Powershell
                 // Objects from the output pipeline go to psObjectHandler and are formatted by
                 // Event_Object_DataAdded. The other streams are handled by their own DataAdded
                 // handlers.
-                IAsyncResult invoke_result = this.instance.BeginInvoke<PSObject,PSObject>(null, psObjectHandler);
+                this.instance.BeginInvoke<PSObject,PSObject>(null, psObjectHandler);
                 
             }
             private void Event_Information_DataAdded(object sender, DataAddedEventArgs e)
