@@ -220,8 +220,8 @@ namespace UI.Body.Powershell
                         buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", dir.Attributes, dir.LastWriteTime, "", dir.Name);
                         break;
                     case "System.IO.FileInfo":
-                        System.IO.FileInfo line = (buff.BaseObject) as System.IO.FileInfo;
-                        buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", line.Attributes, line.LastWriteTime, line.Length, line.Name);
+                        System.IO.FileInfo file = (buff.BaseObject) as System.IO.FileInfo;
+                        buffer += String.Format("{0,7}  {1,20}  {2,20}  {3}\r\n", file.Attributes, file.LastWriteTime, file.Length, file.Name);
                         break;
                     default:
                         buffer += String.Format("{0}\r\n",
