@@ -128,7 +128,7 @@ namespace UI.Body.Powershell
                     OnPropertyChanged("buffer");
                 }
             }
-            private PSDataCollection<PSObject> psObjectHandler;
+            private PSDataCollection<PSObject> psObjectOutput;
             public ps_runspace()
             {
                 instance = System.Management.Automation.PowerShell.Create();
@@ -141,8 +141,8 @@ namespace UI.Body.Powershell
                 instance.Streams.Error.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Error_DataAdded);
                 instance.Streams.Information.DataAdded += new EventHandler<DataAddedEventArgs>(Event_Information_DataAdded);
                 instance.Streams.Verbose.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Verbose_DataAdded);
-                psObjectHandler = new PSDataCollection<PSObject>();
-                psObjectHandler.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Object_DataAdded);
+                psObjectOutput = new PSDataCollection<PSObject>();
+                psObjectOutput.DataAdded +=new EventHandler<DataAddedEventArgs>(Event_Object_DataAdded);
                 // This runs an empty script so the first prompt appears before the user types
                 // anything. It also adds an empty string as History[0].
                 Start("");
@@ -164,10 +164,10 @@ namespace UI.Body.Powershell
                 // constructor's banner and empty start run provide.
                 buffer = buffer.Substring(0, buffer.Length - 2);
                 buffer +=String.Format(" {0}\r\n", stdin);
-                // Objects from the output pipeline go to psObjectHandler and are formatted by
+                // Objects from the output pipeline go to psObjectOutput and are formatted by
                 // Event_Object_DataAdded. The other streams are handled by their own DataAdded
                 // handlers.
-                this.instance.BeginInvoke<PSObject,PSObject>(null, psObjectHandler);
+                this.instance.BeginInvoke<PSObject,PSObject>(null, psObjectOutput);
                 
             }
             private void Event_Information_DataAdded(object sender, DataAddedEventArgs e)
